@@ -293,6 +293,8 @@ namespace LCDModuleLibrary
                 currentPotentials[(int)ReadablePins.Pin12] = Pin12;
                 currentPotentials[(int)ReadablePins.Pin13] = Pin13;
                 currentPotentials[(int)ReadablePins.Pin15] = Pin15;
+                // The snapshot is what the next poll compares against.
+                currentPotentials.CopyTo(previousPotentials, 0);
             }
 
             /// <summary>
@@ -678,8 +680,8 @@ namespace LCDModuleLibrary
                         ControlRegister &= 0xdf;
                     else
                         ControlRegister |= 0x20;
-                    // After a direction change, the current snapshot is refreshed so that pins 2
-                    // to 9 are sampled under the new mode. previousPotentials is left untouched.
+                    // After a direction change, the snapshot is retaken so that pins 2 to 9 are
+                    // compared against levels sampled under the new mode.
                     if (RaiseEvents)
                         InitializeCurrentPotentials();
                 } 
@@ -860,12 +862,12 @@ namespace LCDModuleLibrary
                         {
                             if (pinStateChangedHandler != null)
                             {
-                                PinStateChangedEventArgs ee = new PinStateChangedEventArgs(Ports.LPT1, ReadablePins.Pin02, currentPotentials[(int)ReadablePins.Pin02]);
+                                PinStateChangedEventArgs ee = new PinStateChangedEventArgs(port, ReadablePins.Pin02, currentPotentials[(int)ReadablePins.Pin02]);
                                 pinStateChangedHandler(this, ee);
                             }
                             if (dataByteStateChangedHandler != null)
                             {
-                                DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(Ports.LPT1, currentDataByte);
+                                DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(port, currentDataByte);
                                 dataByteStateChangedHandler(this, ff);
                             }
                         }
@@ -873,12 +875,12 @@ namespace LCDModuleLibrary
                         {
                             if (pinStateChangedHandler != null)
                             {
-                                PinStateChangedEventArgs ee= new PinStateChangedEventArgs(Ports.LPT1, ReadablePins.Pin03, currentPotentials[(int)ReadablePins.Pin03]);
+                                PinStateChangedEventArgs ee= new PinStateChangedEventArgs(port, ReadablePins.Pin03, currentPotentials[(int)ReadablePins.Pin03]);
                                 pinStateChangedHandler(this, ee);
                             }
                             if (dataByteStateChangedHandler != null)
                             {
-                                DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(Ports.LPT1, currentDataByte);
+                                DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(port, currentDataByte);
                                 dataByteStateChangedHandler(this, ff);
                             }
                         }
@@ -886,12 +888,12 @@ namespace LCDModuleLibrary
                         {
                             if (pinStateChangedHandler != null)
                             {
-                                PinStateChangedEventArgs ee = new PinStateChangedEventArgs(Ports.LPT1, ReadablePins.Pin04, currentPotentials[(int)ReadablePins.Pin04]);
+                                PinStateChangedEventArgs ee = new PinStateChangedEventArgs(port, ReadablePins.Pin04, currentPotentials[(int)ReadablePins.Pin04]);
                                 pinStateChangedHandler(this, ee);
                             }
                             if (dataByteStateChangedHandler != null)
                             {
-                                DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(Ports.LPT1, currentDataByte);
+                                DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(port, currentDataByte);
                                 dataByteStateChangedHandler(this, ff);
                             }
                         }
@@ -899,12 +901,12 @@ namespace LCDModuleLibrary
                         {
                             if (pinStateChangedHandler != null)
                             {
-                                PinStateChangedEventArgs ee = new PinStateChangedEventArgs(Ports.LPT1, ReadablePins.Pin05, currentPotentials[(int)ReadablePins.Pin05]);
+                                PinStateChangedEventArgs ee = new PinStateChangedEventArgs(port, ReadablePins.Pin05, currentPotentials[(int)ReadablePins.Pin05]);
                                 pinStateChangedHandler(this, ee);
                             }
                             if (dataByteStateChangedHandler != null)
                             {
-                                DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(Ports.LPT1, currentDataByte);
+                                DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(port, currentDataByte);
                                 dataByteStateChangedHandler(this, ff);
                             }
                         }
@@ -912,12 +914,12 @@ namespace LCDModuleLibrary
                         {
                             if (pinStateChangedHandler != null)
                             {
-                                PinStateChangedEventArgs ee = new PinStateChangedEventArgs(Ports.LPT1, ReadablePins.Pin06, currentPotentials[(int)ReadablePins.Pin06]);
+                                PinStateChangedEventArgs ee = new PinStateChangedEventArgs(port, ReadablePins.Pin06, currentPotentials[(int)ReadablePins.Pin06]);
                                 pinStateChangedHandler(this, ee);
                             }
                             if (dataByteStateChangedHandler != null)
                             {
-                                DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(Ports.LPT1, currentDataByte);
+                                DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(port, currentDataByte);
                                 dataByteStateChangedHandler(this, ff);
                             }
                         }
@@ -925,12 +927,12 @@ namespace LCDModuleLibrary
                         {
                             if (pinStateChangedHandler != null)
                             {
-                                PinStateChangedEventArgs ee = new PinStateChangedEventArgs(Ports.LPT1, ReadablePins.Pin07, currentPotentials[(int)ReadablePins.Pin07]);
+                                PinStateChangedEventArgs ee = new PinStateChangedEventArgs(port, ReadablePins.Pin07, currentPotentials[(int)ReadablePins.Pin07]);
                                 pinStateChangedHandler(this, ee);
                             }
                             if (dataByteStateChangedHandler != null)
                             {
-                                DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(Ports.LPT1, currentDataByte);
+                                DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(port, currentDataByte);
                                 dataByteStateChangedHandler(this, ff);
                             }
                         }
@@ -938,12 +940,12 @@ namespace LCDModuleLibrary
                         {
                             if (pinStateChangedHandler != null)
                             {
-                                PinStateChangedEventArgs ee = new PinStateChangedEventArgs(Ports.LPT1, ReadablePins.Pin08, currentPotentials[(int)ReadablePins.Pin08]);
+                                PinStateChangedEventArgs ee = new PinStateChangedEventArgs(port, ReadablePins.Pin08, currentPotentials[(int)ReadablePins.Pin08]);
                                 pinStateChangedHandler(this, ee);
                             }
                             if (dataByteStateChangedHandler != null)
                             {
-                                DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(Ports.LPT1, currentDataByte);
+                                DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(port, currentDataByte);
                                 dataByteStateChangedHandler(this, ff);
                             }
                         }
@@ -951,12 +953,12 @@ namespace LCDModuleLibrary
                         {
                             if (pinStateChangedHandler != null)
                             {
-                                PinStateChangedEventArgs ee = new PinStateChangedEventArgs(Ports.LPT1, ReadablePins.Pin09, currentPotentials[(int)ReadablePins.Pin09]);
+                                PinStateChangedEventArgs ee = new PinStateChangedEventArgs(port, ReadablePins.Pin09, currentPotentials[(int)ReadablePins.Pin09]);
                                 pinStateChangedHandler(this, ee);
                             }
                             if (dataByteStateChangedHandler != null)
                             {
-                                DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(Ports.LPT1, currentDataByte);
+                                DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(port, currentDataByte);
                                 dataByteStateChangedHandler(this, ff);
                             }
                         }
@@ -975,12 +977,12 @@ namespace LCDModuleLibrary
                     {
                         if (pinStateChangedHandler != null)
                         {
-                            PinStateChangedEventArgs ee = new PinStateChangedEventArgs(Ports.LPT1, ReadablePins.Pin10, currentPotentials[(int)ReadablePins.Pin10]);
+                            PinStateChangedEventArgs ee = new PinStateChangedEventArgs(port, ReadablePins.Pin10, currentPotentials[(int)ReadablePins.Pin10]);
                             pinStateChangedHandler(this, ee);
                         }
                         if (dataByteStateChangedHandler != null)
                         {
-                            DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(Ports.LPT1, currentDataByte);
+                            DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(port, currentDataByte);
                             dataByteStateChangedHandler(this, ff);
                         }
                     }
@@ -988,12 +990,12 @@ namespace LCDModuleLibrary
                     {
                         if (pinStateChangedHandler != null)
                         {
-                            PinStateChangedEventArgs ee = new PinStateChangedEventArgs(Ports.LPT1, ReadablePins.Pin11, currentPotentials[(int)ReadablePins.Pin11]);
+                            PinStateChangedEventArgs ee = new PinStateChangedEventArgs(port, ReadablePins.Pin11, currentPotentials[(int)ReadablePins.Pin11]);
                                 pinStateChangedHandler(this, ee);
                         }
                         if (dataByteStateChangedHandler != null)
                         {
-                            DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(Ports.LPT1, currentDataByte);
+                            DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(port, currentDataByte);
                             dataByteStateChangedHandler(this, ff);
                         }
                     }
@@ -1001,12 +1003,12 @@ namespace LCDModuleLibrary
                     {
                         if (pinStateChangedHandler != null)
                         {
-                            PinStateChangedEventArgs ee = new PinStateChangedEventArgs(Ports.LPT1, ReadablePins.Pin12, currentPotentials[(int)ReadablePins.Pin12]);
+                            PinStateChangedEventArgs ee = new PinStateChangedEventArgs(port, ReadablePins.Pin12, currentPotentials[(int)ReadablePins.Pin12]);
                             pinStateChangedHandler(this, ee);
                         }
                         if (dataByteStateChangedHandler != null)
                         {
-                            DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(Ports.LPT1, currentDataByte);
+                            DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(port, currentDataByte);
                             dataByteStateChangedHandler(this, ff);
                         }
                     }
@@ -1014,12 +1016,12 @@ namespace LCDModuleLibrary
                     {
                         if (pinStateChangedHandler != null)
                         {
-                            PinStateChangedEventArgs ee = new PinStateChangedEventArgs(Ports.LPT1, ReadablePins.Pin13, currentPotentials[(int)ReadablePins.Pin13]);
+                            PinStateChangedEventArgs ee = new PinStateChangedEventArgs(port, ReadablePins.Pin13, currentPotentials[(int)ReadablePins.Pin13]);
                             pinStateChangedHandler(this, ee);
                         }
                         if (dataByteStateChangedHandler != null)
                         {
-                            DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(Ports.LPT1, currentDataByte);
+                            DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(port, currentDataByte);
                             dataByteStateChangedHandler(this, ff);
                         }
                     }
@@ -1027,12 +1029,12 @@ namespace LCDModuleLibrary
                     {
                         if (pinStateChangedHandler != null)
                         {
-                            PinStateChangedEventArgs ee = new PinStateChangedEventArgs(Ports.LPT1, ReadablePins.Pin15, currentPotentials[(int)ReadablePins.Pin15]);
+                            PinStateChangedEventArgs ee = new PinStateChangedEventArgs(port, ReadablePins.Pin15, currentPotentials[(int)ReadablePins.Pin15]);
                             pinStateChangedHandler(this, ee);
                         }
                         if (dataByteStateChangedHandler != null)
                         {
-                            DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(Ports.LPT1, currentDataByte);
+                            DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(port, currentDataByte);
                             dataByteStateChangedHandler(this, ff);
                         }
                     }

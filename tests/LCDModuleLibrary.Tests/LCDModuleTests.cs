@@ -1,7 +1,11 @@
 namespace LCDModuleLibrary.Tests
 {
     using System;
+    using System.Collections.Generic;
     using System.Linq;
+    using System.Reflection;
+    using System.Runtime.InteropServices;
+    using System.Threading;
     using System.Windows.Forms;
     using Xunit;
 
@@ -65,6 +69,38 @@ namespace LCDModuleLibrary.Tests
             second.Open();
             Assert.True(second.IsOpened);
             second.Close();
+        }
+
+        [DllImport("scio.dll")]
+        private static extern void Out32(short portAddress, short value);
+
+        [Fact]
+        public void PollingReportsOnlyPinsThatChangeWithTheirPort()
+        {
+            LCDModule lcdModule = Lcd.Answering(f => Lcd.Press(f, "Try"), () => new LCDModule("Tester", "WRONGCODE", LCDModule.Ports.LPT2, LCDModule.Lines.TwoLines));
+            lcdModule.Open();
+            // The port's pin events are not public: subscribed and switched on by reflection.
+            object parallelPort = typeof(LCDModule).GetField("parallelPort", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(lcdModule);
+            List<string> changes = new List<string>();
+            Action<object, EventArgs> record = (sender, e) => { lock (changes) changes.Add(string.Join(" ", e.GetType().GetFields().Select(field => field.GetValue(e)))); };
+            EventInfo pinStateChanged = parallelPort.GetType().GetEvent("PinStateChanged");
+            pinStateChanged.AddEventHandler(parallelPort, Delegate.CreateDelegate(pinStateChanged.EventHandlerType, record.Target, record.Method));
+            PropertyInfo raiseEvents = parallelPort.GetType().GetProperty("RaiseEvents");
+            try
+            {
+                // Pins 10, 12, 13 and 15 are Lo from the start; then pin 10 (status bit 6) goes Hi.
+                raiseEvents.SetValue(parallelPort, true);
+                Out32(0x279, 0x40);
+                Thread.Sleep(200);
+                raiseEvents.SetValue(parallelPort, false);
+                lock (changes)
+                    Assert.Equal(new[] { "LPT2 Pin10 Hi" }, changes);
+            }
+            finally
+            {
+                Out32(0x279, 0x00);
+                lcdModule.Close();
+            }
         }
 
         [Fact]
