@@ -217,13 +217,14 @@ namespace LCDModuleLibrary
             public void Open()
             {
                 // The flag name is per port, so LPT1 and LPT2 can be claimed independently, even
-                // by different processes.
+                // by different processes. Its handles are opened once and kept for every later
+                // Open and Close.
                 switch (port)
                 {
-                    case Ports.LPT1:
+                    case Ports.LPT1 when lptIsInUse == null:
                         lptIsInUse = new SystemWideBoolean("GaltaRexLPT1");
                         break;
-                    case Ports.LPT2:
+                    case Ports.LPT2 when lptIsInUse == null:
                         lptIsInUse = new SystemWideBoolean("GaltaRexLPT2");
                         break;
                 }
@@ -251,15 +252,15 @@ namespace LCDModuleLibrary
             /// </summary>
             public void Close()
             {
-                // A fresh SystemWideBoolean opens handles to the same named objects. The flag is
-                // cleared only if this instance opened the port, so calling Close on an unopened
-                // port leaves another holder's claim intact.
+                // Unless Open has made one, a SystemWideBoolean opens handles to the same named
+                // objects. The flag is cleared only if this instance opened the port, so calling
+                // Close on an unopened port leaves another holder's claim intact.
                 switch (port)
                 {
-                    case Ports.LPT1:
+                    case Ports.LPT1 when lptIsInUse == null:
                         lptIsInUse = new SystemWideBoolean("GaltaRexLPT1");
                         break;
-                    case Ports.LPT2:
+                    case Ports.LPT2 when lptIsInUse == null:
                         lptIsInUse = new SystemWideBoolean("GaltaRexLPT2");
                         break;
                 }
@@ -843,6 +844,10 @@ namespace LCDModuleLibrary
             /// </summary>
             private void CheckWhetherPinStateChanged()
             {
+                // Each handler is read once, so one removed on another thread during the poll
+                // cannot turn null between a check and its call.
+                PinStateChangedHandler pinStateChangedHandler = this.pinStateChangedHandler;
+                DataByteStateChangedHandler dataByteStateChangedHandler = this.dataByteStateChangedHandler;
                 if (isOpened)
                 {
                     if (Mode == Modes.Read)
