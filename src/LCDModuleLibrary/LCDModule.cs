@@ -57,19 +57,19 @@ namespace LCDModuleLibrary
         private ParallelPort parallelPort;
         private Lines lines;
         /// <summary>
-        /// Bit02 to Bit05 each hold the last command byte sent for one instruction group.
-        /// Instruction changes one bit in place and resends the whole byte, so the group's other
-        /// bits keep their earlier setting. For example, Bit03 starts at 0x08; DisplayOn makes it
-        /// 0x0C, and a later CursorOn sends 0x0E with the display still on.
+        /// entryMode to functionSet each hold the last command byte sent for one instruction
+        /// group. Instruction changes one bit in place and resends the whole byte, so the group's
+        /// other bits keep their earlier setting. For example, displayOnOff starts at 0x08;
+        /// DisplayOn makes it 0x0C, and a later CursorOn sends 0x0E with the display still on.
         /// </summary>
-        private byte Bit02 = 0x04;    // Entry Mode
-        private byte Bit03 = 0x08;    // Display On/Off
-        private byte Bit04 = 0x10;    // Cursor and display shift
+        private byte entryMode = 0x04;    // Entry Mode
+        private byte displayOnOff = 0x08;    // Display On/Off
+        private byte cursorAndDisplayShift = 0x10;    // Cursor and display shift
         /// <summary>
         /// The function-set base is 0x30. Open clears or sets bit 0x08 from the Lines value, so one
         /// line sends 0x30 and two lines send 0x38.
         /// </summary>
-        private byte Bit05 = 0x30;    // Function set
+        private byte functionSet = 0x30;    // Function set
 
         /// <summary>
         /// LCDModuleLibraryで実装している機能
@@ -280,12 +280,12 @@ namespace LCDModuleLibrary
                 switch (lines)
                 {
                     case Lines.OneLine:
-                        // The compound assignment also stores the result in Bit05, so the field
-                        // always matches the last function set sent.
-                        DirectInstruction((byte)(Bit05 &= 0xf7));
+                        // The compound assignment also stores the result in functionSet, so the
+                        // field always matches the last function set sent.
+                        DirectInstruction((byte)(functionSet &= 0xf7));
                         break;
                     case Lines.TwoLines:
-                        DirectInstruction((byte)(Bit05 |= 0x08));
+                        DirectInstruction((byte)(functionSet |= 0x08));
                         break;
                 }
                 
@@ -389,55 +389,55 @@ namespace LCDModuleLibrary
                         DirectInstruction(0x02);
                         break;
                     case Instructions.AccompaniesDisplayNoShift:
-                        // Entry-mode bits in Bit02 (base 0x04): 0x02 selects increment and 0x01
-                        // selects shift. For example, increment and then shift gives 0x06 followed
-                        // by 0x07.
-                        DirectInstruction((byte)(Bit02 &= 0xfe));
+                        // Entry-mode bits in entryMode (base 0x04): 0x02 selects increment and
+                        // 0x01 selects shift. For example, increment and then shift gives 0x06
+                        // followed by 0x07.
+                        DirectInstruction((byte)(entryMode &= 0xfe));
                         break;
                     case Instructions.AccompaniesDisplayShift:
-                        DirectInstruction((byte)(Bit02 |= 0x01));
+                        DirectInstruction((byte)(entryMode |= 0x01));
                         break;
                     case Instructions.DDRAMCounterDecrement:
-                        DirectInstruction((byte)(Bit02 &= 0xfd));
+                        DirectInstruction((byte)(entryMode &= 0xfd));
                         break;
                     case Instructions.DDRAMCounterIncrement:
-                        DirectInstruction((byte)(Bit02 |= 0x02));
+                        DirectInstruction((byte)(entryMode |= 0x02));
                         break;
                     case Instructions.DisplayOff:
-                        // Display-control bits in Bit03 (base 0x08): 0x04 is display, 0x02 is
-                        // cursor, 0x01 is blink.
-                        DirectInstruction((byte)(Bit03 &= 0xfb));
+                        // Display-control bits in displayOnOff (base 0x08): 0x04 is display, 0x02
+                        // is cursor, 0x01 is blink.
+                        DirectInstruction((byte)(displayOnOff &= 0xfb));
                         break;
                     case Instructions.DisplayOn:
-                        DirectInstruction((byte)(Bit03 |= 0x04));
+                        DirectInstruction((byte)(displayOnOff |= 0x04));
                         break;
                     case Instructions.CursorOff:
-                        DirectInstruction((byte)(Bit03 &= 0xfd));
+                        DirectInstruction((byte)(displayOnOff &= 0xfd));
                         break;
                     case Instructions.CursorOn:
-                        DirectInstruction((byte)(Bit03 |= 0x02));
+                        DirectInstruction((byte)(displayOnOff |= 0x02));
                         break;
                     case Instructions.BlinkingOff:
-                        DirectInstruction((byte)(Bit03 &= 0xfe));
+                        DirectInstruction((byte)(displayOnOff &= 0xfe));
                         break;
                     case Instructions.BlinkingOn:
-                        DirectInstruction((byte)(Bit03 |= 0x01));
+                        DirectInstruction((byte)(displayOnOff |= 0x01));
                         break;
                     case Instructions.DisplayShift:
-                        // Shift bits in Bit04 (base 0x10): 0x08 selects display shift over cursor
-                        // move, and 0x04 selects right over left. Each call sends exactly one
-                        // shift command with the current combination. For example, DisplayShift
-                        // then ShiftRight sends 0x18 and then 0x1C.
-                        DirectInstruction((byte)(Bit04 |= 0x08));
+                        // Shift bits in cursorAndDisplayShift (base 0x10): 0x08 selects display
+                        // shift over cursor move, and 0x04 selects right over left. Each call
+                        // sends exactly one shift command with the current combination. For
+                        // example, DisplayShift then ShiftRight sends 0x18 and then 0x1C.
+                        DirectInstruction((byte)(cursorAndDisplayShift |= 0x08));
                         break;
                     case Instructions.CursorMove:
-                        DirectInstruction((byte)(Bit04 &= 0xf7));
+                        DirectInstruction((byte)(cursorAndDisplayShift &= 0xf7));
                         break;
                     case Instructions.ShiftLeft:
-                        DirectInstruction((byte)(Bit04 &= 0xfb));
+                        DirectInstruction((byte)(cursorAndDisplayShift &= 0xfb));
                         break;
                     case Instructions.ShiftRight:
-                        DirectInstruction((byte)(Bit04 |= 0x04));
+                        DirectInstruction((byte)(cursorAndDisplayShift |= 0x04));
                         break;
                 }
             }
