@@ -282,10 +282,10 @@ namespace LCDModuleLibrary
                     case Lines.OneLine:
                         // The compound assignment also stores the result in functionSet, so the
                         // field always matches the last function set sent.
-                        DirectInstruction((byte)(functionSet &= 0xf7));
+                        DirectInstruction(functionSet &= 0xf7);
                         break;
                     case Lines.TwoLines:
-                        DirectInstruction((byte)(functionSet |= 0x08));
+                        DirectInstruction(functionSet |= 0x08);
                         break;
                 }
                 
@@ -392,52 +392,52 @@ namespace LCDModuleLibrary
                         // Entry-mode bits in entryMode (base 0x04): 0x02 selects increment and
                         // 0x01 selects shift. For example, increment and then shift gives 0x06
                         // followed by 0x07.
-                        DirectInstruction((byte)(entryMode &= 0xfe));
+                        DirectInstruction(entryMode &= 0xfe);
                         break;
                     case Instructions.AccompaniesDisplayShift:
-                        DirectInstruction((byte)(entryMode |= 0x01));
+                        DirectInstruction(entryMode |= 0x01);
                         break;
                     case Instructions.DDRAMCounterDecrement:
-                        DirectInstruction((byte)(entryMode &= 0xfd));
+                        DirectInstruction(entryMode &= 0xfd);
                         break;
                     case Instructions.DDRAMCounterIncrement:
-                        DirectInstruction((byte)(entryMode |= 0x02));
+                        DirectInstruction(entryMode |= 0x02);
                         break;
                     case Instructions.DisplayOff:
                         // Display-control bits in displayOnOff (base 0x08): 0x04 is display, 0x02
                         // is cursor, 0x01 is blink.
-                        DirectInstruction((byte)(displayOnOff &= 0xfb));
+                        DirectInstruction(displayOnOff &= 0xfb);
                         break;
                     case Instructions.DisplayOn:
-                        DirectInstruction((byte)(displayOnOff |= 0x04));
+                        DirectInstruction(displayOnOff |= 0x04);
                         break;
                     case Instructions.CursorOff:
-                        DirectInstruction((byte)(displayOnOff &= 0xfd));
+                        DirectInstruction(displayOnOff &= 0xfd);
                         break;
                     case Instructions.CursorOn:
-                        DirectInstruction((byte)(displayOnOff |= 0x02));
+                        DirectInstruction(displayOnOff |= 0x02);
                         break;
                     case Instructions.BlinkingOff:
-                        DirectInstruction((byte)(displayOnOff &= 0xfe));
+                        DirectInstruction(displayOnOff &= 0xfe);
                         break;
                     case Instructions.BlinkingOn:
-                        DirectInstruction((byte)(displayOnOff |= 0x01));
+                        DirectInstruction(displayOnOff |= 0x01);
                         break;
                     case Instructions.DisplayShift:
                         // Shift bits in cursorAndDisplayShift (base 0x10): 0x08 selects display
                         // shift over cursor move, and 0x04 selects right over left. Each call
                         // sends exactly one shift command with the current combination. For
                         // example, DisplayShift then ShiftRight sends 0x18 and then 0x1C.
-                        DirectInstruction((byte)(cursorAndDisplayShift |= 0x08));
+                        DirectInstruction(cursorAndDisplayShift |= 0x08);
                         break;
                     case Instructions.CursorMove:
-                        DirectInstruction((byte)(cursorAndDisplayShift &= 0xf7));
+                        DirectInstruction(cursorAndDisplayShift &= 0xf7);
                         break;
                     case Instructions.ShiftLeft:
-                        DirectInstruction((byte)(cursorAndDisplayShift &= 0xfb));
+                        DirectInstruction(cursorAndDisplayShift &= 0xfb);
                         break;
                     case Instructions.ShiftRight:
-                        DirectInstruction((byte)(cursorAndDisplayShift |= 0x04));
+                        DirectInstruction(cursorAndDisplayShift |= 0x04);
                         break;
                 }
             }

@@ -377,7 +377,7 @@ namespace LCDModuleLibrary
                     {
                         // Writes reapply the same XOR, so getter and setter use the same logical
                         // values. For example, a logical 0x01 (pin 1 high) goes out as 0x0A.
-                        Out32((short)((int)port + 2), (byte)((short)value ^ 0x0b));
+                        Out32((short)((int)port + 2), (byte)(value ^ 0x0b));
                     }
                     else
                     {
