@@ -867,104 +867,88 @@ namespace LCDModuleLibrary
                         {
                             if (pinStateChangedHandler != null)
                             {
-                                PinStateChangedEventArgs ee = new PinStateChangedEventArgs(port, ReadablePins.Pin02, currentPotentials[(int)ReadablePins.Pin02]);
-                                pinStateChangedHandler(this, ee);
+                                pinStateChangedHandler(this, new PinStateChangedEventArgs(port, ReadablePins.Pin02, currentPotentials[(int)ReadablePins.Pin02]));
                             }
                             if (dataByteStateChangedHandler != null)
                             {
-                                DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(port, currentDataByte);
-                                dataByteStateChangedHandler(this, ff);
+                                dataByteStateChangedHandler(this, new DataByteStateChangedEventArgs(port, currentDataByte));
                             }
                         }
                         if (previousPotentials[(int)ReadablePins.Pin03] != currentPotentials[(int)ReadablePins.Pin03])
                         {
                             if (pinStateChangedHandler != null)
                             {
-                                PinStateChangedEventArgs ee= new PinStateChangedEventArgs(port, ReadablePins.Pin03, currentPotentials[(int)ReadablePins.Pin03]);
-                                pinStateChangedHandler(this, ee);
+                                pinStateChangedHandler(this, new PinStateChangedEventArgs(port, ReadablePins.Pin03, currentPotentials[(int)ReadablePins.Pin03]));
                             }
                             if (dataByteStateChangedHandler != null)
                             {
-                                DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(port, currentDataByte);
-                                dataByteStateChangedHandler(this, ff);
+                                dataByteStateChangedHandler(this, new DataByteStateChangedEventArgs(port, currentDataByte));
                             }
                         }
                         if (previousPotentials[(int)ReadablePins.Pin04] != currentPotentials[(int)ReadablePins.Pin04])
                         {
                             if (pinStateChangedHandler != null)
                             {
-                                PinStateChangedEventArgs ee = new PinStateChangedEventArgs(port, ReadablePins.Pin04, currentPotentials[(int)ReadablePins.Pin04]);
-                                pinStateChangedHandler(this, ee);
+                                pinStateChangedHandler(this, new PinStateChangedEventArgs(port, ReadablePins.Pin04, currentPotentials[(int)ReadablePins.Pin04]));
                             }
                             if (dataByteStateChangedHandler != null)
                             {
-                                DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(port, currentDataByte);
-                                dataByteStateChangedHandler(this, ff);
+                                dataByteStateChangedHandler(this, new DataByteStateChangedEventArgs(port, currentDataByte));
                             }
                         }
                         if (previousPotentials[(int)ReadablePins.Pin05] != currentPotentials[(int)ReadablePins.Pin05])
                         {
                             if (pinStateChangedHandler != null)
                             {
-                                PinStateChangedEventArgs ee = new PinStateChangedEventArgs(port, ReadablePins.Pin05, currentPotentials[(int)ReadablePins.Pin05]);
-                                pinStateChangedHandler(this, ee);
+                                pinStateChangedHandler(this, new PinStateChangedEventArgs(port, ReadablePins.Pin05, currentPotentials[(int)ReadablePins.Pin05]));
                             }
                             if (dataByteStateChangedHandler != null)
                             {
-                                DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(port, currentDataByte);
-                                dataByteStateChangedHandler(this, ff);
+                                dataByteStateChangedHandler(this, new DataByteStateChangedEventArgs(port, currentDataByte));
                             }
                         }
                         if (previousPotentials[(int)ReadablePins.Pin06] != currentPotentials[(int)ReadablePins.Pin06])
                         {
                             if (pinStateChangedHandler != null)
                             {
-                                PinStateChangedEventArgs ee = new PinStateChangedEventArgs(port, ReadablePins.Pin06, currentPotentials[(int)ReadablePins.Pin06]);
-                                pinStateChangedHandler(this, ee);
+                                pinStateChangedHandler(this, new PinStateChangedEventArgs(port, ReadablePins.Pin06, currentPotentials[(int)ReadablePins.Pin06]));
                             }
                             if (dataByteStateChangedHandler != null)
                             {
-                                DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(port, currentDataByte);
-                                dataByteStateChangedHandler(this, ff);
+                                dataByteStateChangedHandler(this, new DataByteStateChangedEventArgs(port, currentDataByte));
                             }
                         }
                         if (previousPotentials[(int)ReadablePins.Pin07] != currentPotentials[(int)ReadablePins.Pin07])
                         {
                             if (pinStateChangedHandler != null)
                             {
-                                PinStateChangedEventArgs ee = new PinStateChangedEventArgs(port, ReadablePins.Pin07, currentPotentials[(int)ReadablePins.Pin07]);
-                                pinStateChangedHandler(this, ee);
+                                pinStateChangedHandler(this, new PinStateChangedEventArgs(port, ReadablePins.Pin07, currentPotentials[(int)ReadablePins.Pin07]));
                             }
                             if (dataByteStateChangedHandler != null)
                             {
-                                DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(port, currentDataByte);
-                                dataByteStateChangedHandler(this, ff);
+                                dataByteStateChangedHandler(this, new DataByteStateChangedEventArgs(port, currentDataByte));
                             }
                         }
                         if (previousPotentials[(int)ReadablePins.Pin08] != currentPotentials[(int)ReadablePins.Pin08])
                         {
                             if (pinStateChangedHandler != null)
                             {
-                                PinStateChangedEventArgs ee = new PinStateChangedEventArgs(port, ReadablePins.Pin08, currentPotentials[(int)ReadablePins.Pin08]);
-                                pinStateChangedHandler(this, ee);
+                                pinStateChangedHandler(this, new PinStateChangedEventArgs(port, ReadablePins.Pin08, currentPotentials[(int)ReadablePins.Pin08]));
                             }
                             if (dataByteStateChangedHandler != null)
                             {
-                                DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(port, currentDataByte);
-                                dataByteStateChangedHandler(this, ff);
+                                dataByteStateChangedHandler(this, new DataByteStateChangedEventArgs(port, currentDataByte));
                             }
                         }
                         if (previousPotentials[(int)ReadablePins.Pin09] != currentPotentials[(int)ReadablePins.Pin09])
                         {
                             if (pinStateChangedHandler != null)
                             {
-                                PinStateChangedEventArgs ee = new PinStateChangedEventArgs(port, ReadablePins.Pin09, currentPotentials[(int)ReadablePins.Pin09]);
-                                pinStateChangedHandler(this, ee);
+                                pinStateChangedHandler(this, new PinStateChangedEventArgs(port, ReadablePins.Pin09, currentPotentials[(int)ReadablePins.Pin09]));
                             }
                             if (dataByteStateChangedHandler != null)
                             {
-                                DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(port, currentDataByte);
-                                dataByteStateChangedHandler(this, ff);
+                                dataByteStateChangedHandler(this, new DataByteStateChangedEventArgs(port, currentDataByte));
                             }
                         }
                         // Pins 2 to 9 are copied only in Read mode. Their previous values are kept
@@ -982,65 +966,55 @@ namespace LCDModuleLibrary
                     {
                         if (pinStateChangedHandler != null)
                         {
-                            PinStateChangedEventArgs ee = new PinStateChangedEventArgs(port, ReadablePins.Pin10, currentPotentials[(int)ReadablePins.Pin10]);
-                            pinStateChangedHandler(this, ee);
+                            pinStateChangedHandler(this, new PinStateChangedEventArgs(port, ReadablePins.Pin10, currentPotentials[(int)ReadablePins.Pin10]));
                         }
                         if (dataByteStateChangedHandler != null)
                         {
-                            DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(port, currentDataByte);
-                            dataByteStateChangedHandler(this, ff);
+                            dataByteStateChangedHandler(this, new DataByteStateChangedEventArgs(port, currentDataByte));
                         }
                     }
                     if (previousPotentials[(int)ReadablePins.Pin11] != currentPotentials[(int)ReadablePins.Pin11])
                     {
                         if (pinStateChangedHandler != null)
                         {
-                            PinStateChangedEventArgs ee = new PinStateChangedEventArgs(port, ReadablePins.Pin11, currentPotentials[(int)ReadablePins.Pin11]);
-                                pinStateChangedHandler(this, ee);
+                            pinStateChangedHandler(this, new PinStateChangedEventArgs(port, ReadablePins.Pin11, currentPotentials[(int)ReadablePins.Pin11]));
                         }
                         if (dataByteStateChangedHandler != null)
                         {
-                            DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(port, currentDataByte);
-                            dataByteStateChangedHandler(this, ff);
+                            dataByteStateChangedHandler(this, new DataByteStateChangedEventArgs(port, currentDataByte));
                         }
                     }
                     if (previousPotentials[(int)ReadablePins.Pin12] != currentPotentials[(int)ReadablePins.Pin12])
                     {
                         if (pinStateChangedHandler != null)
                         {
-                            PinStateChangedEventArgs ee = new PinStateChangedEventArgs(port, ReadablePins.Pin12, currentPotentials[(int)ReadablePins.Pin12]);
-                            pinStateChangedHandler(this, ee);
+                            pinStateChangedHandler(this, new PinStateChangedEventArgs(port, ReadablePins.Pin12, currentPotentials[(int)ReadablePins.Pin12]));
                         }
                         if (dataByteStateChangedHandler != null)
                         {
-                            DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(port, currentDataByte);
-                            dataByteStateChangedHandler(this, ff);
+                            dataByteStateChangedHandler(this, new DataByteStateChangedEventArgs(port, currentDataByte));
                         }
                     }
                     if (previousPotentials[(int)ReadablePins.Pin13] != currentPotentials[(int)ReadablePins.Pin13])
                     {
                         if (pinStateChangedHandler != null)
                         {
-                            PinStateChangedEventArgs ee = new PinStateChangedEventArgs(port, ReadablePins.Pin13, currentPotentials[(int)ReadablePins.Pin13]);
-                            pinStateChangedHandler(this, ee);
+                            pinStateChangedHandler(this, new PinStateChangedEventArgs(port, ReadablePins.Pin13, currentPotentials[(int)ReadablePins.Pin13]));
                         }
                         if (dataByteStateChangedHandler != null)
                         {
-                            DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(port, currentDataByte);
-                            dataByteStateChangedHandler(this, ff);
+                            dataByteStateChangedHandler(this, new DataByteStateChangedEventArgs(port, currentDataByte));
                         }
                     }
                     if (previousPotentials[(int)ReadablePins.Pin15] != currentPotentials[(int)ReadablePins.Pin15])
                     {
                         if (pinStateChangedHandler != null)
                         {
-                            PinStateChangedEventArgs ee = new PinStateChangedEventArgs(port, ReadablePins.Pin15, currentPotentials[(int)ReadablePins.Pin15]);
-                            pinStateChangedHandler(this, ee);
+                            pinStateChangedHandler(this, new PinStateChangedEventArgs(port, ReadablePins.Pin15, currentPotentials[(int)ReadablePins.Pin15]));
                         }
                         if (dataByteStateChangedHandler != null)
                         {
-                            DataByteStateChangedEventArgs ff = new DataByteStateChangedEventArgs(port, currentDataByte);
-                            dataByteStateChangedHandler(this, ff);
+                            dataByteStateChangedHandler(this, new DataByteStateChangedEventArgs(port, currentDataByte));
                         }
                     }
                     // The loop runs from index 9 (Pin10) to 12 (Pin15), covering the five status
